@@ -133,7 +133,7 @@ UPDATE FIN_OPR_REGISTER R
             Zalribex.HISFC.BizProcess.Integrate.Registration.Registration regIntegrate =
                 new Zalribex.HISFC.BizProcess.Integrate.Registration.Registration();
             //门诊费用数据逻辑
-            Zalribex.HISFC.BizLogic.Fee.Outpatient outpatientMnanager = new Zalribex.HISFC.BizLogic.Fee.Outpatient();
+            Zalribex.HISFC.BizLogic.Fee.Outpatient outpatientManager = new Zalribex.HISFC.BizLogic.Fee.Outpatient();
             //查询费用明细表，获得要更新的数据
             FeeItemList feeItem = feeIntegrate.QueryFeeItemList(recipeNo, sequenceNo, true);
 
@@ -156,12 +156,12 @@ UPDATE FIN_OPR_REGISTER R
 
             // The time comes from the database server, not the local clock, so all workstations
             // stamp the same time.
-            DateTime dtnow = DateTime.Parse(outpatientMnanager.GetSysDateTime());
+            DateTime dtnow = DateTime.Parse(outpatientManager.GetSysDateTime());
             string strOper = SysParams.CurrentSession.User.EmployeeName;
 
             //更新费用明细表
             feeItem.HypoTest = intHytoResult;
-            int intReturn = outpatientMnanager.UpdateFeeItemListHypoTest(feeItem, dtnow, strOper);
+            int intReturn = outpatientManager.UpdateFeeItemListHypoTest(feeItem, dtnow, strOper);
 
             if (intReturn < 0)
             {
