@@ -197,7 +197,7 @@ UPDATE FIN_OPR_REGISTER R
                     result = 2;
                 }
 
-                int intEMRReturn = emrService.UpdateHypoTestResult(Convert.ToInt64(feeItem.Order.ID), 2, Convert.ToInt64(result));
+                int intEMRReturn = emrService.UpdateHypoTestResult(Convert.ToInt64(feeItem.Order.ID), 2, result);
                 if (intEMRReturn < 0)
                 {
                     PublicTrans.RollBack();
@@ -424,7 +424,7 @@ UPDATE FIN_OPR_REGISTER R
                 if (dtGetRegCount != null)
                 {
 
-                    regCount = Convert.ToInt32( dtGetRegCount.Tables[0].Rows[0][0].ToString());
+                    regCount = Convert.ToInt32(dtGetRegCount.Tables[0].Rows[0][0]);
 
                     if (regCount > 0)
                     {
